@@ -22,6 +22,8 @@ public class WindowTests
         File.Delete(snap);
         Assert.Equal(0, RunSetup(EngineTests.FeedUrl, snap));
         Assert.True(new FileInfo(snap).Length > 0);
+        // So the 404 wording below can only come from this run.
+        File.Delete(BelriZo.Engine.LogPath);
         Assert.Equal(1, RunSetup(EngineTests.FeedUrl + "missing/", Path.Combine(EngineTests.FeedDir, "failed.png")));
         Assert.Contains("The TalteTo download isn't available right now.", File.ReadAllText(BelriZo.Engine.LogPath));
     }
