@@ -13,15 +13,17 @@ public class EngineTests
     public static readonly string FeedDir = Environment.GetEnvironmentVariable("FEED_DIR");
     public static readonly string FeedUrl = Environment.GetEnvironmentVariable("FEED_URL");
 
-    static readonly Feed Published = Feed.Parse(File.ReadAllText(Path.Combine(FeedDir, "latest.yml")));
-    static readonly string WorkDir = Path.Combine(Path.GetTempPath(), "TalteTo-Setup", Published.Version);
+    internal static readonly Feed Published = Feed.Parse(File.ReadAllText(Path.Combine(FeedDir, "latest.yml")));
+    internal static readonly string WorkDir = Path.Combine(Path.GetTempPath(), "TalteTo-Setup", Published.Version);
 
-    // Runs the engine to its end and returns what it wrote to the log meanwhile.
-    static string Run(Engine engine)
+    // Runs the engine to its end, doing 'meanwhile' once it has started, and returns what it wrote
+    // to the log meanwhile.
+    internal static string Run(Engine engine, Action meanwhile = null)
     {
         long from = File.Exists(Engine.LogPath) ? new FileInfo(Engine.LogPath).Length : 0;
         engine.Start();
-        for (int i = 0; i < 1200 && engine.Phase != Phase.Ready && engine.Phase != Phase.Failed; i++) Thread.Sleep(100);
+        meanwhile?.Invoke();
+        for (int i = 0; i < 1200 && engine.Phase < Phase.Ready; i++) Thread.Sleep(100);
         using (var f = new FileStream(Engine.LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
         {
             f.Position = from;
@@ -30,7 +32,7 @@ public class EngineTests
     }
 
     [Fact]
-    public void InstallsTheAppThroughTheDownloadedInstaller()
+    public void InstallsTheAppThroughTheDownloadedInstallerAndLogsEachStep()
     {
         string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "TalteTo");
         if (Directory.Exists(dir)) Directory.Delete(dir, true);
@@ -38,23 +40,11 @@ public class EngineTests
         string log = Run(engine);
         Assert.Equal(Phase.Ready, engine.Phase);
         Assert.Equal(Path.Combine(dir, "TalteTo.exe"), engine.AppExe);
-        Assert.Contains("installer exit code 0", log);
+        int at = 0;
+        foreach (string step in new[] { "TalteTo Setup ", "feed: version " + Published.Version, "verified " + Published.StubName,
+            "verified " + Published.PackageName, "installing " + Published.Version, "installer exit code 0", "installed: " + engine.AppExe })
+            Assert.True((at = log.IndexOf(step, at)) >= 0, "not logged in order: " + step);
         Assert.False(Directory.Exists(WorkDir));
-    }
-
-    [Fact]
-    public void ResumesAPartLeftByAnInterruptedDownload()
-    {
-        if (Directory.Exists(WorkDir)) Directory.Delete(WorkDir, true);
-        Directory.CreateDirectory(WorkDir);
-        byte[] package = File.ReadAllBytes(Path.Combine(FeedDir, Published.PackageName));
-        using (var part = File.Create(Path.Combine(WorkDir, Published.PackageName + ".part")))
-            part.Write(package, 0, 1000);
-        var engine = new Engine { FeedUrl = FeedUrl, DryRun = true };
-        string log = Run(engine);
-        Assert.Equal(Phase.Ready, engine.Phase);
-        Assert.Contains("resuming " + Published.PackageName + " at 1000 bytes", log);
-        Assert.Contains("verified " + Published.PackageName, log);
     }
 
     [Fact]
