@@ -107,10 +107,12 @@ public class DownloadTests
             Assert.Contains("cancelled by the user; partial files removed", log);
         }
         var installing = NewEngine(EngineTests.FeedUrl);
-        installing.Start();
-        WaitFor(() => installing.Phase == Phase.Installing);
-        Assert.False(installing.Cancel());
-        WaitFor(() => installing.Phase == Phase.Ready);
+        EngineTests.Run(installing, () =>
+        {
+            WaitFor(() => installing.Phase == Phase.Installing);
+            Assert.False(installing.Cancel());
+        });
+        Assert.Equal(Phase.Ready, installing.Phase);
     }
 
     [Fact]
