@@ -194,6 +194,7 @@ namespace BelriZo
         /// </summary>
         readonly string root = Path.Combine(Path.GetTempPath(), "TalteTo-Setup");
         volatile bool cancel;
+        readonly object installLock = new object();
         /// <summary>
         /// The request now in flight, so Cancel can abort it from the window thread.
         /// </summary>
@@ -223,8 +224,8 @@ namespace BelriZo
         {
             // Once Install has started the installer process, cancelling is refused. The caller
             // gets false and nothing is stopped.
-            if (Phase == Phase.Installing) return false;
-            cancel = true;
+            // The lock pairs with Install, so the installer can't start between this check and the flag.
+            lock (installLock) { if (Phase == Phase.Installing) return false; cancel = true; }
             var r = current;
             // Aborting makes a blocked GetResponse or Read throw at once. The setup thread then
             // reaches ThrowIfCancelled instead of waiting out the 30 s timeout.
@@ -549,7 +550,8 @@ namespace BelriZo
         {
             string stubPath = Path.Combine(workDir, feed.StubName);
             string pkgPath = Path.Combine(workDir, feed.PackageName);
-            Phase = Phase.Installing;
+            // A Cancel accepted while verifying stops here, before anything is installed.
+            lock (installLock) { ThrowIfCancelled(); Phase = Phase.Installing; }
             // Records whether a process with the app's name is running, so the window can say it
             // will be closed. The installer itself is not told.
             ClosingApp = Process.GetProcessesByName("TalteTo").Length > 0;
@@ -706,13 +708,13 @@ namespace BelriZo
 
         /// <summary>
         /// Returns the HTTP status only when the server actually answered with an error status, and
-        /// 0 for every other failure.
+        /// 0 for every other failure. The error response is closed, so its connection is freed.
         /// </summary>
         static int HttpStatus(Exception ex)
         {
             var web = ex as WebException;
             if (web != null && web.Status == WebExceptionStatus.ProtocolError && web.Response is HttpWebResponse r)
-                return (int)r.StatusCode;
+                using (r) return (int)r.StatusCode;
             return 0;
         }
 

@@ -106,6 +106,28 @@ public class DownloadTests
             Assert.False(Directory.Exists(WorkDir));
             Assert.Contains("cancelled by the user; partial files removed", log);
         }
+        // Cancel while the finished package is being verified: the log lock holds the setup
+        // thread just after the package is checked, until Cancel has set its flag.
+        var logLock = typeof(Engine).GetField("logLock", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        var go = new ManualResetEvent(false);
+        using (feed = new ScriptedFeed(c => { go.WaitOne(); return false; }))
+        {
+            var verifying = NewEngine(feed.Url);
+            string log = EngineTests.Run(verifying, () =>
+            {
+                WaitFor(() => feed.PackageRequests == 1);
+                lock (logLock)
+                {
+                    go.Set();
+                    WaitFor(() => File.Exists(Path.Combine(WorkDir, EngineTests.Published.PackageName)));
+                    new Thread(() => verifying.Cancel()).Start();
+                    WaitFor(() => (bool)typeof(Engine).GetField("cancel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(verifying));
+                }
+                WaitFor(() => verifying.Phase == Phase.Cancelled);
+            });
+            Assert.DoesNotContain("dry run: would run", log);
+            Assert.False(Directory.Exists(WorkDir));
+        }
         var installing = NewEngine(EngineTests.FeedUrl);
         EngineTests.Run(installing, () =>
         {
