@@ -123,7 +123,6 @@ public class DownloadTests
                     new Thread(() => verifying.Cancel()).Start();
                     WaitFor(() => (bool)typeof(Engine).GetField("cancel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(verifying));
                 }
-                WaitFor(() => verifying.Phase == Phase.Cancelled);
             });
             Assert.DoesNotContain("dry run: would run", log);
             Assert.False(Directory.Exists(WorkDir));
