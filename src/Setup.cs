@@ -5,13 +5,10 @@
 // It resumes partial downloads across a dropped connection. Everything is
 // written to %TEMP%\TalteTo-Setup\setup.log.
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.IO;
 using System.Net;
-using System.Resources;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -19,7 +16,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using ThreadState = System.Threading.ThreadState;
 
 namespace BelriZo
 {
