@@ -408,7 +408,7 @@ namespace BelriZo
                                 // Removes the 900 KiB counted in DownloadAll and adds the real
                                 // size. For example, Total 921,600 + P becomes 1,200,000 + P.
                                 if (isStub) Interlocked.Exchange(ref Total,
-                                    Interlocked.Read(ref Total) - (long)(900L * 1024) + size);
+                                    Interlocked.Read(ref Total) - 900L * 1024 + size);
                             }
                             if (have > 0) Log("resuming " + Path.GetFileName(dest) + " at " + have + " bytes");
                             using (var body = resp.GetResponseStream())
@@ -748,9 +748,9 @@ namespace BelriZo
                 {
                     // Only the low-space result stops Setup. Errors reading the drive are logged
                     // and the check is skipped.
-                    var root2 = new DriveInfo(Path.GetPathRoot(path));
-                    if (root2.AvailableFreeSpace < need)
-                        throw new SetupException("Not enough free space on drive " + root2.Name.TrimEnd('\\') + ".",
+                    var drive = new DriveInfo(Path.GetPathRoot(path));
+                    if (drive.AvailableFreeSpace < need)
+                        throw new SetupException("Not enough free space on drive " + drive.Name.TrimEnd('\\') + ".",
                             "TalteTo needs about " + (need / (1024 * 1024)) + " MB. Free some space, then press Try again.");
                 }
                 catch (SetupException) { throw; }
